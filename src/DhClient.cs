@@ -277,14 +277,14 @@ namespace SdkWrapper.Dahua
             }
 
             var errorMessage = GetLoginErrorMessage(error);
-            // The exception type depends only on these two codes. Every other code, including the
-            // ones GetLoginErrorMessage describes, becomes the general wrapper exception.
+            // The exception type depends only on these two codes: 5 (account locked) and 3 (no
+            // answer in time). Every other code becomes the general wrapper exception.
             switch (error)
             {
-                case -5:
+                case 5:
                     throw new JalteVikSdkWrapperAuthenticationException(errorMessage, Vendors.Dahua);
 
-                case -3:
+                case 3:
                     throw new JalteVikSdkWrapperNetworkException(errorMessage, Vendors.Dahua);
 
                 default:
