@@ -20,6 +20,10 @@ namespace SdkWrapper.Dahua
     /// </summary>
     public enum DevConfigCommand : uint
     {
+        /// <summary>
+        /// The device clock, a NetTime, on channel -1.
+        /// </summary>
+        TimeConfig = 0x0008
     }
 
     /// <summary>
@@ -27,6 +31,10 @@ namespace SdkWrapper.Dahua
     /// </summary>
     public enum SystemAbilityTypes
     {
+        /// <summary>
+        /// Answers 4 bytes: watermark supported (1 = yes), what it marks (0 text, 1 image, 2 both).
+        /// </summary>
+        WatermarkConfig = 17
     }
 
     /// <summary>
