@@ -13,6 +13,7 @@ namespace SdkWrapper.Dahua
     /// </summary>
     public enum RecordFileTypes
     {
+        All = 0
     }
 
     /// <summary>

@@ -18,6 +18,9 @@ typedef int BOOL;
 #define MAX_HANDLES 64
 #define ERR_INVALID_HANDLE 4
 #define ERR_ILLEGAL_PARAM 7
+#define FPS 25
+#define BLOCK 64 /* bytes of one frame's data block */
+#define RECORDS (CHANNELS * 9)
 
 /* Layouts shared with src/DhStructs.cs. */
 typedef struct
@@ -55,13 +58,31 @@ typedef struct
     char name[256];
 } CHANNEL_NAME;
 
-_Static_assert(sizeof(NET_DEVICEINFO) == 53 && sizeof(NET_TIME) == 24 && sizeof(DEVICE_NET_INFO_EX) == 796 && sizeof(CHANNEL_NAME) == 264, "layout");
+/* The vendor's 196 bytes; DhStructs.cs declares the fields up to end. */
+typedef struct
+{
+    unsigned ch;
+    char filename[128];
+    unsigned size; /* KB */
+    NET_TIME start, end;
+    unsigned char rest[12];
+} NET_RECORDFILE_INFO;
+
+typedef struct
+{
+    unsigned char flag[32], reserved[64];
+} NET_RECORD_STATUS;
+
+_Static_assert(sizeof(NET_DEVICEINFO) == 53 && sizeof(NET_TIME) == 24 && sizeof(NET_RECORDFILE_INFO) == 196 && sizeof(DEVICE_NET_INFO_EX) == 796 && sizeof(CHANNEL_NAME) == 264, "layout");
 
 typedef void (*fDisConnect)(int login, char *ip, int port, void *user);
 typedef void (*fHaveLogin)(int login, char *ip, int port, BOOL online, NET_DEVICEINFO info, int error, void *user, void *reserved);
 typedef void (*fSearchDevicesCB)(DEVICE_NET_INFO_EX *info, void *user);
+typedef void (*fRealDataCallBack)(int handle, unsigned dataType, unsigned char *buffer, unsigned size, void *user);
+typedef void (*fDownLoadPosCallBack)(int handle, unsigned total, unsigned done, void *user);
+typedef void (*fTimeDownLoadPosCallBack)(int handle, unsigned total, unsigned done, int index, NET_RECORDFILE_INFO info, void *user);
 
-enum kind { FREE, LOGIN, SEARCH };
+enum kind { FREE, LOGIN, SEARCH, REALPLAY, FIND, DOWNLOAD, PLAYBACK };
 
 /* One handle of any kind; a thread, where the kind has one, ends when stop is set. */
 typedef struct
@@ -70,9 +91,13 @@ typedef struct
     volatile int stop;
     pthread_t thread;
     pthread_mutex_t cb_lock; /* held while a callback runs, so that a change can wait for it */
-    void *cb, *user;
+    void *cb, *user, *pos_cb, *pos_user;
     char ip[64], account[2][64];
-    int port;
+    int port, channel, count, by_time, paused, backward, stepping, rate;
+    long long pos, total;
+    time_t from, to;
+    FILE *file;
+    NET_RECORDFILE_INFO files[RECORDS]; /* a download's files */
 } handle;
 
 static struct
@@ -102,7 +127,8 @@ static int fail(unsigned code)
     return 0;
 }
 
-static handle *find(int id, int kind)
+/* The open handle of this id and kind, or NULL with an invalid-handle error. */
+static handle *get(int id, int kind)
 {
     for (int i = 0; i < MAX_HANDLES; i++)
     {
@@ -111,6 +137,7 @@ static handle *find(int id, int kind)
             return &handles[i];
         }
     }
+    fail(ERR_INVALID_HANDLE);
     return NULL;
 }
 
@@ -148,10 +175,15 @@ static void stop_thread(handle *h)
     }
 }
 
-static void close_handle(handle *h)
+static BOOL close_handle(handle *h)
 {
     stop_thread(h);
+    if (h->file)
+    {
+        fclose(h->file);
+    }
     memset(h, 0, sizeof *h);
+    return 1;
 }
 
 /* Sleeps up to ms milliseconds, less when the handle is stopped. */
@@ -166,7 +198,7 @@ static void nap(handle *h, int ms)
 /* A login that is online, or NULL with an invalid-handle error. */
 static handle *find_login(int id)
 {
-    handle *h = find(id, LOGIN);
+    handle *h = get(id, LOGIN);
     if (!h || !h->online)
     {
         fail(ERR_INVALID_HANDLE);
@@ -219,7 +251,7 @@ void CLIENT_Cleanup(void)
     LOCKED;
     for (int i = 0; i < MAX_HANDLES; i++)
     {
-        if (handles[i].id)
+        if (handles[i].id && !handles[i].stop) /* one that is stopping is being closed already */
         {
             close_handle(&handles[i]);
         }
@@ -245,13 +277,8 @@ int CLIENT_Login(const char *ip, unsigned short port, const char *user, const ch
 BOOL CLIENT_Logout(int login)
 {
     LOCKED;
-    handle *h = find(login, LOGIN);
-    if (!h)
-    {
-        return fail(ERR_INVALID_HANDLE);
-    }
-    close_handle(h);
-    return 1;
+    handle *h = get(login, LOGIN);
+    return h && close_handle(h);
 }
 
 static void *report_login(void *arg)
@@ -336,13 +363,8 @@ int CLIENT_StartSearchDevices(fSearchDevicesCB cb, void *user, const char *local
 BOOL CLIENT_StopSearchDevices(int search)
 {
     LOCKED;
-    handle *h = find(search, SEARCH);
-    if (!h)
-    {
-        return fail(ERR_INVALID_HANDLE);
-    }
-    close_handle(h);
-    return 1;
+    handle *h = get(search, SEARCH);
+    return h && close_handle(h);
 }
 
 /* Sets the device's address when the MAC and account fit; every login to it then drops. */
@@ -429,6 +451,12 @@ BOOL CLIENT_QueryChannelName(int login, char *buffer, int maxLen, int *count, in
     return 1;
 }
 
+static time_t seconds(const NET_TIME *t)
+{
+    struct tm tm = { t->second, t->minute, t->hour, t->day, t->month - 1, t->year - 1900 };
+    return timegm(&tm);
+}
+
 /* The time command (0x0008, channel -1) is the only binary config; its NET_TIME is UTC. */
 static BOOL check_time_config(int login, unsigned command, int channel, unsigned size)
 {
@@ -457,12 +485,11 @@ BOOL CLIENT_GetDevConfig(int login, unsigned command, int channel, NET_TIME *out
 BOOL CLIENT_SetDevConfig(int login, unsigned command, int channel, NET_TIME *in, unsigned size, int waitTime)
 {
     LOCKED;
-    struct tm tm = { in->second, in->minute, in->hour, in->day, in->month - 1, in->year - 1900 };
     if (!check_time_config(login, command, channel, size))
     {
         return 0;
     }
-    dev.clock_offset = timegm(&tm) - time(NULL);
+    dev.clock_offset = seconds(in) - time(NULL);
     return 1;
 }
 
@@ -526,4 +553,463 @@ BOOL CLIENT_ParseData(const char *command, const char *in, CHANNEL_NAME *out, un
 BOOL CLIENT_PacketData(const char *command, const CHANNEL_NAME *in, unsigned inSize, char *out, unsigned outSize)
 {
     return inSize < sizeof *in ? fail(ERR_ILLEGAL_PARAM) : write_title(command, in->name, out, outSize);
+}
+
+/* One frame's data: its number, the channel, then bytes made from both. */
+static void make_block(unsigned char *block, int channel, unsigned frame)
+{
+    memcpy(block, &frame, 4);
+    block[4] = channel;
+    for (int i = 5; i < BLOCK; i++)
+    {
+        block[i] = channel * 16 + frame + i;
+    }
+}
+
+static void *stream(void *arg)
+{
+    handle *h = arg;
+    for (unsigned frame = 0; !h->stop; frame++)
+    {
+        unsigned char block[BLOCK];
+        make_block(block, h->channel, frame);
+        pthread_mutex_lock(&lock);
+        if (h->file)
+        {
+            fwrite(block, 1, BLOCK, h->file);
+        }
+        fRealDataCallBack cb = (fRealDataCallBack)h->cb;
+        void *user = h->user;
+        pthread_mutex_unlock(&lock);
+        if (cb)
+        {
+            cb(h->id, 0, block, BLOCK, user);
+        }
+        nap(h, 1000 / FPS);
+    }
+    return NULL;
+}
+
+int CLIENT_RealPlayEx(int login, int channel, void *window, int type)
+{
+    LOCKED;
+    handle *h;
+    if (!find_login(login))
+    {
+        return 0;
+    }
+    if (channel < 0 || channel >= CHANNELS)
+    {
+        return fail(5);
+    }
+    if (!(h = open_handle(REALPLAY)))
+    {
+        return 0;
+    }
+    h->channel = channel;
+    start_thread(h, stream);
+    return h->id;
+}
+
+BOOL CLIENT_StopRealPlayEx(int play)
+{
+    LOCKED;
+    handle *h = get(play, REALPLAY);
+    return h && close_handle(h);
+}
+
+BOOL CLIENT_SetRealDataCallBack(int play, fRealDataCallBack cb, void *user)
+{
+    LOCKED;
+    handle *h = get(play, REALPLAY);
+    return h && (h->cb = (void *)cb, h->user = user, 1);
+}
+
+BOOL CLIENT_SaveRealData(int play, const char *path)
+{
+    LOCKED;
+    handle *h = get(play, REALPLAY);
+    if (h && h->file)
+    {
+        fclose(h->file);
+    }
+    return h && ((h->file = fopen(path, "wb")) || fail(ERR_ILLEGAL_PARAM));
+}
+
+BOOL CLIENT_StopSaveRealData(int play)
+{
+    LOCKED;
+    handle *h = get(play, REALPLAY);
+    if (h && h->file)
+    {
+        fclose(h->file);
+        h->file = NULL;
+    }
+    return h != NULL;
+}
+
+/* Record r of the fixed set: channel r / 9, three days of November 2026, three one-hour files a day. */
+static NET_RECORDFILE_INFO record(int r)
+{
+    static const unsigned days[] = { 2, 9, 23 }, hours[] = { 8, 9, 13 };
+    unsigned ch = r / 9, day = days[r / 3 % 3], hour = hours[r % 3];
+    NET_RECORDFILE_INFO info = { ch, "", 8 + ch + hour % 4, { 2026, 11, day, hour }, { 2026, 11, day, hour + 1 } };
+    snprintf(info.filename, sizeof info.filename, "/2026-11-%02u/ch%u/%02u.00.00-%02u.00.00.dav", day, ch, hour, hour + 1);
+    return info;
+}
+
+static int in_range(const NET_RECORDFILE_INFO *info, int channel, time_t from, time_t to)
+{
+    return (int)info->ch == channel && seconds(&info->start) < to && seconds(&info->end) > from;
+}
+
+int CLIENT_FindFile(int login, int channel, int type, char *cardId, NET_TIME *start, NET_TIME *end, BOOL byTime, int waitTime)
+{
+    LOCKED;
+    handle *h;
+    if (!find_login(login) || !(h = open_handle(FIND)))
+    {
+        return 0;
+    }
+    h->channel = channel;
+    h->from = seconds(start);
+    h->to = seconds(end);
+    return h->id;
+}
+
+int CLIENT_FindNextFile(int find, NET_RECORDFILE_INFO *info)
+{
+    LOCKED;
+    handle *h = get(find, FIND);
+    if (!h)
+    {
+        return -1;
+    }
+    while (h->pos < RECORDS)
+    {
+        *info = record(h->pos++);
+        if (in_range(info, h->channel, h->from, h->to))
+        {
+            return 1;
+        }
+    }
+    return 0;
+}
+
+BOOL CLIENT_FindClose(int find)
+{
+    LOCKED;
+    handle *h = get(find, FIND);
+    return h && close_handle(h);
+}
+
+BOOL CLIENT_QueryRecordFile(int login, int channel, int type, NET_TIME *start, NET_TIME *end, char *cardId, NET_RECORDFILE_INFO *files, int maxLen, int *count, int waitTime, BOOL byTime)
+{
+    LOCKED;
+    if (!find_login(login))
+    {
+        return 0;
+    }
+    if (maxLen < (int)sizeof *files)
+    {
+        return fail(ERR_ILLEGAL_PARAM);
+    }
+    *count = 0;
+    for (int r = 0; r < RECORDS && (*count + 1) * (int)sizeof *files <= maxLen; r++)
+    {
+        NET_RECORDFILE_INFO info = record(r);
+        if (in_range(&info, channel, seconds(start), seconds(end)))
+        {
+            files[(*count)++] = info;
+        }
+    }
+    return 1;
+}
+
+BOOL CLIENT_QueryRecordStatus(int login, int channel, int type, NET_TIME *month, char *cardId, NET_RECORD_STATUS *status, int waitTime)
+{
+    LOCKED;
+    if (!find_login(login))
+    {
+        return 0;
+    }
+    memset(status, 0, sizeof *status);
+    for (int r = 0; r < RECORDS; r++)
+    {
+        NET_RECORDFILE_INFO info = record(r);
+        if ((int)info.ch == channel && info.start.year == month->year && info.start.month == month->month)
+        {
+            status->flag[info.start.day - 1] = 1;
+        }
+    }
+    return 1;
+}
+
+static void report_download(handle *h, unsigned total, unsigned done, int index)
+{
+    if (h->by_time)
+    {
+        ((fTimeDownLoadPosCallBack)h->cb)(h->id, total, done, index, h->files[index], h->user);
+    }
+    else if (h->cb)
+    {
+        ((fDownLoadPosCallBack)h->cb)(h->id, total, done, h->user);
+    }
+}
+
+/* Writes each file's bytes, made from its channel and start time, a KB at a time. */
+static void *download(void *arg)
+{
+    handle *h = arg;
+    unsigned total = 0, done = 0;
+    unsigned char data[1024];
+    for (int i = 0; i < h->count; i++)
+    {
+        total += h->files[i].size;
+    }
+    for (int i = 0; i < h->count && !h->stop; i++)
+    {
+        NET_RECORDFILE_INFO *f = &h->files[i];
+        for (unsigned kb = 0; kb < f->size && !h->stop; kb++)
+        {
+            for (int b = 0; b < 1024; b++)
+            {
+                data[b] = f->ch * 31 + f->start.day * 7 + f->start.hour * 3 + kb + b;
+            }
+            fwrite(data, 1, sizeof data, h->file);
+            report_download(h, total, ++done, i);
+            nap(h, 2);
+        }
+    }
+    fclose(h->file);
+    h->file = NULL;
+    if (!h->stop)
+    {
+        report_download(h, total, (unsigned)-1, h->count ? h->count - 1 : 0);
+    }
+    return NULL;
+}
+
+static handle *open_download(int login, const char *path, void *cb, void *user)
+{
+    handle *h;
+    if (!find_login(login) || !(h = open_handle(DOWNLOAD)))
+    {
+        return NULL;
+    }
+    if (!(h->file = fopen(path, "wb")))
+    {
+        close_handle(h);
+        fail(ERR_ILLEGAL_PARAM);
+        return NULL;
+    }
+    h->cb = cb;
+    h->user = user;
+    return h;
+}
+
+int CLIENT_DownloadByRecordFile(int login, NET_RECORDFILE_INFO *info, const char *path, fDownLoadPosCallBack cb, void *user)
+{
+    LOCKED;
+    handle *h = open_download(login, path, (void *)cb, user);
+    if (!h)
+    {
+        return 0;
+    }
+    h->files[h->count++] = *info;
+    start_thread(h, download);
+    return h->id;
+}
+
+int CLIENT_DownloadByTime(int login, int channel, int type, NET_TIME *start, NET_TIME *end, const char *path, fTimeDownLoadPosCallBack cb, void *user)
+{
+    LOCKED;
+    handle *h;
+    if (!cb)
+    {
+        return fail(ERR_ILLEGAL_PARAM);
+    }
+    if (!(h = open_download(login, path, (void *)cb, user)))
+    {
+        return 0;
+    }
+    h->by_time = 1;
+    for (int r = 0; r < RECORDS; r++)
+    {
+        NET_RECORDFILE_INFO info = record(r);
+        if (in_range(&info, channel, seconds(start), seconds(end)))
+        {
+            h->files[h->count++] = info;
+        }
+    }
+    start_thread(h, download);
+    return h->id;
+}
+
+BOOL CLIENT_StopDownload(int download)
+{
+    LOCKED;
+    handle *h = get(download, DOWNLOAD);
+    return h && close_handle(h);
+}
+
+/* Hands on the frame at the position and the position, then moves it; a step forces one frame. */
+static void play_frame(handle *h, int step)
+{
+    unsigned char block[BLOCK];
+    pthread_mutex_lock(&lock);
+    long long pos = h->pos;
+    int go = (step || (!h->paused && !h->stepping)) && pos >= 0 && pos < h->total;
+    h->pos += go ? (h->backward ? -1 : 1) : 0;
+    pthread_mutex_unlock(&lock);
+    if (go)
+    {
+        make_block(block, h->channel, pos);
+        ((fRealDataCallBack)h->cb)(h->id, 0, block, BLOCK, h->user);
+        ((fDownLoadPosCallBack)h->pos_cb)(h->id, h->total, pos, h->pos_user);
+    }
+}
+
+static void *play(void *arg)
+{
+    handle *h = arg;
+    while (!h->stop)
+    {
+        pthread_mutex_lock(&h->cb_lock);
+        play_frame(h, 0);
+        pthread_mutex_unlock(&h->cb_lock);
+        nap(h, 1000 / h->rate);
+    }
+    return NULL;
+}
+
+/* Waits for a frame being handed on to finish, so that a change holds from the next frame;
+   then hands on one frame when step is set. Called with the device lock held. */
+static BOOL settle(handle *h, int step)
+{
+    pthread_mutex_unlock(&lock);
+    pthread_mutex_lock(&h->cb_lock);
+    if (step)
+    {
+        play_frame(h, 1);
+    }
+    pthread_mutex_unlock(&h->cb_lock);
+    pthread_mutex_lock(&lock);
+    return 1;
+}
+
+static int open_playback(int login, int channel, time_t from, time_t to, void *posCb, void *posUser, void *dataCb, void *dataUser)
+{
+    handle *h;
+    if (!find_login(login))
+    {
+        return 0;
+    }
+    if (channel < 0 || channel >= CHANNELS || to <= from || !posCb || !dataCb)
+    {
+        return fail(ERR_ILLEGAL_PARAM);
+    }
+    if (!(h = open_handle(PLAYBACK)))
+    {
+        return 0;
+    }
+    h->channel = channel;
+    h->total = (to - from) * FPS;
+    h->rate = FPS;
+    h->cb = dataCb;
+    h->user = dataUser;
+    h->pos_cb = posCb;
+    h->pos_user = posUser;
+    start_thread(h, play);
+    return h->id;
+}
+
+int CLIENT_PlayBackByRecordFileEx(int login, NET_RECORDFILE_INFO *info, void *window, fDownLoadPosCallBack posCb, void *posUser, fRealDataCallBack dataCb, void *dataUser)
+{
+    LOCKED;
+    return open_playback(login, info->ch, seconds(&info->start), seconds(&info->end), (void *)posCb, posUser, (void *)dataCb, dataUser);
+}
+
+int CLIENT_PlayBackByTimeEx(int login, int channel, NET_TIME *start, NET_TIME *end, void *window, fDownLoadPosCallBack posCb, void *posUser, fRealDataCallBack dataCb, void *dataUser)
+{
+    LOCKED;
+    return open_playback(login, channel, seconds(start), seconds(end), (void *)posCb, posUser, (void *)dataCb, dataUser);
+}
+
+BOOL CLIENT_StopPlayBack(int play)
+{
+    LOCKED;
+    handle *h = get(play, PLAYBACK);
+    return h && close_handle(h);
+}
+
+/* offsetTime is in seconds from the start; the position counts frames. */
+BOOL CLIENT_SeekPlayBack(int play, unsigned offsetTime, unsigned offsetByte)
+{
+    LOCKED;
+    handle *h = get(play, PLAYBACK);
+    if (h && (long long)offsetTime * FPS >= h->total)
+    {
+        return fail(ERR_ILLEGAL_PARAM);
+    }
+    return h && (h->pos = (long long)offsetTime * FPS, settle(h, 0));
+}
+
+BOOL CLIENT_PlayBackControlDirection(int play, int backward)
+{
+    LOCKED;
+    handle *h = get(play, PLAYBACK);
+    return h && (h->backward = backward, settle(h, 0));
+}
+
+BOOL CLIENT_PausePlayBack(int play, int pause)
+{
+    LOCKED;
+    handle *h = get(play, PLAYBACK);
+    return h && (h->paused = pause, settle(h, 0));
+}
+
+BOOL CLIENT_StepPlayBack(int play, int stop)
+{
+    LOCKED;
+    handle *h = get(play, PLAYBACK);
+    return h && (h->stepping = !stop, settle(h, !stop));
+}
+
+static BOOL set_rate(handle *h, int rate)
+{
+    return !h ? 0 : rate < 1 || rate > 100 ? fail(127) : (h->rate = rate, 1);
+}
+
+BOOL CLIENT_SetFramePlayBack(int play, int rate)
+{
+    LOCKED;
+    return set_rate(get(play, PLAYBACK), rate);
+}
+
+BOOL CLIENT_FastPlayBack(int play)
+{
+    LOCKED;
+    handle *h = get(play, PLAYBACK);
+    return set_rate(h, h ? h->rate * 2 : 0);
+}
+
+BOOL CLIENT_SlowPlayBack(int play)
+{
+    LOCKED;
+    handle *h = get(play, PLAYBACK);
+    return set_rate(h, h ? h->rate / 2 : 0);
+}
+
+BOOL CLIENT_NormalPlayBack(int play)
+{
+    LOCKED;
+    return set_rate(get(play, PLAYBACK), FPS);
+}
+
+BOOL CLIENT_GetFramePlayBack(int play, int *fileRate, int *playRate)
+{
+    LOCKED;
+    handle *h = get(play, PLAYBACK);
+    return h && (*fileRate = FPS, *playRate = h->rate, 1);
 }
