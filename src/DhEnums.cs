@@ -43,5 +43,6 @@ namespace SdkWrapper.Dahua
     /// </summary>
     public enum DhPtzCommands
     {
+        Up = 0
     }
 }

@@ -80,6 +80,7 @@ typedef void (*fHaveLogin)(int login, char *ip, int port, BOOL online, NET_DEVIC
 typedef void (*fSearchDevicesCB)(DEVICE_NET_INFO_EX *info, void *user);
 typedef void (*fRealDataCallBack)(int handle, unsigned dataType, unsigned char *buffer, unsigned size, void *user);
 typedef void (*fDownLoadPosCallBack)(int handle, unsigned total, unsigned done, void *user);
+typedef BOOL (*fMessCallBack)(int command, int login, char *buffer, unsigned size, char *ip, int port, void *user);
 typedef void (*fTimeDownLoadPosCallBack)(int handle, unsigned total, unsigned done, int index, NET_RECORDFILE_INFO info, void *user);
 
 enum kind { FREE, LOGIN, SEARCH, REALPLAY, FIND, DOWNLOAD, PLAYBACK };
@@ -105,7 +106,7 @@ static struct
     char ip[64], mask[64], gateway[64];
     int port;
     const char *user, *password, *serial, *mac, *type, *vendor;
-    char names[CHANNELS][32];
+    char names[CHANNELS][32], moving[CHANNELS];
     time_t clock_offset;
 } dev = { "127.0.0.1", "255.0.0.0", "127.0.0.254", 37777, "admin", "admin123", "STANDIN-4CH-0001", "02:00:00:00:37:77", "IPC-STANDIN",
           "StandIn", { "Channel 1", "Channel 2", "Channel 3", "Channel 4" } };
@@ -116,6 +117,8 @@ static int next_id = 1000;
 static __thread unsigned last_error;
 static fDisConnect disconnect_cb;
 static void *disconnect_user;
+static fMessCallBack message_cb;
+static void *message_user;
 
 static void unlock_it(pthread_mutex_t **m) { pthread_mutex_unlock(*m); }
 /* Holds the device lock until the function returns. */
@@ -184,6 +187,13 @@ static BOOL close_handle(handle *h)
     }
     memset(h, 0, sizeof *h);
     return 1;
+}
+
+static BOOL close_id(int id, int kind)
+{
+    LOCKED;
+    handle *h = get(id, kind);
+    return h && close_handle(h);
 }
 
 /* Sleeps up to ms milliseconds, less when the handle is stopped. */
@@ -276,9 +286,7 @@ int CLIENT_Login(const char *ip, unsigned short port, const char *user, const ch
 
 BOOL CLIENT_Logout(int login)
 {
-    LOCKED;
-    handle *h = get(login, LOGIN);
-    return h && close_handle(h);
+    return close_id(login, LOGIN);
 }
 
 static void *report_login(void *arg)
@@ -362,9 +370,7 @@ int CLIENT_StartSearchDevices(fSearchDevicesCB cb, void *user, const char *local
 
 BOOL CLIENT_StopSearchDevices(int search)
 {
-    LOCKED;
-    handle *h = get(search, SEARCH);
-    return h && close_handle(h);
+    return close_id(search, SEARCH);
 }
 
 /* Sets the device's address when the MAC and account fit; every login to it then drops. */
@@ -613,9 +619,7 @@ int CLIENT_RealPlayEx(int login, int channel, void *window, int type)
 
 BOOL CLIENT_StopRealPlayEx(int play)
 {
-    LOCKED;
-    handle *h = get(play, REALPLAY);
-    return h && close_handle(h);
+    return close_id(play, REALPLAY);
 }
 
 BOOL CLIENT_SetRealDataCallBack(int play, fRealDataCallBack cb, void *user)
@@ -698,9 +702,7 @@ int CLIENT_FindNextFile(int find, NET_RECORDFILE_INFO *info)
 
 BOOL CLIENT_FindClose(int find)
 {
-    LOCKED;
-    handle *h = get(find, FIND);
-    return h && close_handle(h);
+    return close_id(find, FIND);
 }
 
 BOOL CLIENT_QueryRecordFile(int login, int channel, int type, NET_TIME *start, NET_TIME *end, char *cardId, NET_RECORDFILE_INFO *files, int maxLen, int *count, int waitTime, BOOL byTime)
@@ -848,9 +850,7 @@ int CLIENT_DownloadByTime(int login, int channel, int type, NET_TIME *start, NET
 
 BOOL CLIENT_StopDownload(int download)
 {
-    LOCKED;
-    handle *h = get(download, DOWNLOAD);
-    return h && close_handle(h);
+    return close_id(download, DOWNLOAD);
 }
 
 /* Hands on the frame at the position and the position, then moves it; a step forces one frame. */
@@ -938,9 +938,7 @@ int CLIENT_PlayBackByTimeEx(int login, int channel, NET_TIME *start, NET_TIME *e
 
 BOOL CLIENT_StopPlayBack(int play)
 {
-    LOCKED;
-    handle *h = get(play, PLAYBACK);
-    return h && close_handle(h);
+    return close_id(play, PLAYBACK);
 }
 
 /* offsetTime is in seconds from the start; the position counts frames. */
@@ -1012,4 +1010,58 @@ BOOL CLIENT_GetFramePlayBack(int play, int *fileRate, int *playRate)
     LOCKED;
     handle *h = get(play, PLAYBACK);
     return h && (*fileRate = FPS, *playRate = h->rate, 1);
+}
+
+void CLIENT_SetDVRMessCallBack(fMessCallBack cb, void *user)
+{
+    LOCKED;
+    message_cb = cb;
+    message_user = user;
+}
+
+/* Sends the motion alarm (0x2102), one byte per channel, until the listen stops. */
+static void *listen_alarms(void *arg)
+{
+    handle *h = arg;
+    while (!h->stop)
+    {
+        char motion[CHANNELS];
+        pthread_mutex_lock(&lock);
+        memcpy(motion, dev.moving, CHANNELS);
+        fMessCallBack cb = message_cb;
+        void *user = message_user;
+        pthread_mutex_unlock(&lock);
+        if (cb)
+        {
+            cb(0x2102, h->id, motion, CHANNELS, h->ip, h->port, user);
+        }
+        nap(h, 100);
+    }
+    return NULL;
+}
+
+/* A login's thread is its listen; stopping it also joins StartLogin's finished report. */
+BOOL CLIENT_StopListen(int login)
+{
+    LOCKED;
+    handle *h = find_login(login);
+    return h && (stop_thread(h), h->stop = 0, 1);
+}
+
+BOOL CLIENT_StartListenEx(int login)
+{
+    LOCKED;
+    handle *h = find_login(login);
+    return h && (stop_thread(h), h->stop = 0, start_thread(h, listen_alarms), 1);
+}
+
+/* Commands 0 to 9 move the head or the lens; the channel shows motion while one runs. */
+BOOL CLIENT_DHPTZControlEx(int login, int channel, int command, int param1, int param2, int param3, BOOL stop)
+{
+    LOCKED;
+    if (!find_login(login))
+    {
+        return 0;
+    }
+    return channel < 0 || channel >= CHANNELS || command < 0 || command > 9 ? fail(ERR_ILLEGAL_PARAM) : (dev.moving[channel] = !stop, 1);
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using SdkWrapper.Dahua;
 using Xunit;
 
@@ -52,6 +53,17 @@ namespace SdkWrapper.Tests
             T item;
             Assert.True(items.TryTake(out item, Bound), "no callback within the bound");
             return item;
+        }
+
+        protected static List<T> Drain<T>(BlockingCollection<T> items)
+        {
+            var drained = new List<T>();
+            T item;
+            while (items.TryTake(out item))
+            {
+                drained.Add(item);
+            }
+            return drained;
         }
 
         public void Dispose()

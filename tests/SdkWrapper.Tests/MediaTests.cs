@@ -31,17 +31,6 @@ namespace SdkWrapper.Tests
             return found;
         }
 
-        private static List<T> Drain<T>(BlockingCollection<T> items)
-        {
-            var drained = new List<T>();
-            T item;
-            while (items.TryTake(out item))
-            {
-                drained.Add(item);
-            }
-            return drained;
-        }
-
         private static int PlayRate(int playbackId)
         {
             int fileFrameRate, playFrameRate;
@@ -82,18 +71,7 @@ namespace SdkWrapper.Tests
             Assert.Equal(1, saved[4]);
 
             DhClient.StopRealPlayEx(play);
-            Assert.True(SpinWait.SpinUntil(() =>
-            {
-                try
-                {
-                    DhClient.StopSaveRealData(play);
-                    return false;
-                }
-                catch (JalteVikSdkWrapperOperationException exception)
-                {
-                    return exception.Code == 4;
-                }
-            }, Bound));
+            Assert.True(SpinWait.SpinUntil(() => Record.Exception(() => DhClient.StopSaveRealData(play)) is JalteVikSdkWrapperException { Code: 4 }, Bound));
             GC.KeepAlive(onData);
         }
 
