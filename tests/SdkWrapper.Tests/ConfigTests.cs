@@ -72,17 +72,11 @@ namespace SdkWrapper.Tests
             Assert.Equal((4, 1, "IPC-STANDIN", "StandIn"), (definition.VideoInChannel, definition.VideoOutChannel, definition.DevType, definition.Vendor));
 
             var buffer = Marshal.AllocHGlobal(16);
-            try
-            {
-                Assert.Equal(4, DhClient.QuerySystemInfo(loginId, SystemAbilityTypes.WatermarkConfig, buffer, 16));
-                Assert.Equal(1, Marshal.ReadByte(buffer));
-                var exception = Refused(7, () => DhClient.QuerySystemInfo(loginId, (SystemAbilityTypes)18, buffer, 16));
-                Assert.IsType<JalteVikSdkWrapperOperationException>(exception);
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(buffer);
-            }
+            Assert.Equal(4, DhClient.QuerySystemInfo(loginId, SystemAbilityTypes.WatermarkConfig, buffer, 16));
+            Assert.Equal(1, Marshal.ReadByte(buffer));
+            var exception = Refused(7, () => DhClient.QuerySystemInfo(loginId, (SystemAbilityTypes)18, buffer, 16));
+            Assert.IsType<JalteVikSdkWrapperOperationException>(exception);
+            Marshal.FreeHGlobal(buffer);
         }
 
         [Fact]
@@ -103,22 +97,16 @@ namespace SdkWrapper.Tests
         {
             var loginId = Login();
             var buffer = Marshal.AllocHGlobal(24);
-            try
-            {
-                Marshal.StructureToPtr(new NetTime { Year = 2025, Month = 1, Day = 2, Hour = 3, Minute = 4, Second = 5 }, buffer, false);
-                DhClient.SetDevConfig(loginId, DevConfigCommand.TimeConfig, -1, buffer, 24);
-                Marshal.StructureToPtr(new NetTime(), buffer, false);
+            Marshal.StructureToPtr(new NetTime { Year = 2025, Month = 1, Day = 2, Hour = 3, Minute = 4, Second = 5 }, buffer, false);
+            DhClient.SetDevConfig(loginId, DevConfigCommand.TimeConfig, -1, buffer, 24);
+            Marshal.StructureToPtr(new NetTime(), buffer, false);
 
-                Assert.Equal(24u, DhClient.GetDevConfig(loginId, DevConfigCommand.TimeConfig, -1, buffer, 24));
-                var clock = Marshal.PtrToStructure<NetTime>(buffer);
-                var read = new DateTime((int)clock.Year, (int)clock.Month, (int)clock.Day, (int)clock.Hour, (int)clock.Minute, (int)clock.Second);
-                Assert.InRange(read - new DateTime(2025, 1, 2, 3, 4, 5), TimeSpan.Zero, TimeSpan.FromSeconds(5));
-                Refused(7, () => DhClient.GetDevConfig(loginId, (DevConfigCommand)0x7777, -1, buffer, 24));
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(buffer);
-            }
+            Assert.Equal(24u, DhClient.GetDevConfig(loginId, DevConfigCommand.TimeConfig, -1, buffer, 24));
+            var clock = Marshal.PtrToStructure<NetTime>(buffer);
+            var read = new DateTime((int)clock.Year, (int)clock.Month, (int)clock.Day, (int)clock.Hour, (int)clock.Minute, (int)clock.Second);
+            Assert.InRange(read - new DateTime(2025, 1, 2, 3, 4, 5), TimeSpan.Zero, TimeSpan.FromSeconds(5));
+            Refused(7, () => DhClient.GetDevConfig(loginId, (DevConfigCommand)0x7777, -1, buffer, 24));
+            Marshal.FreeHGlobal(buffer);
         }
 
         [Fact]

@@ -55,6 +55,19 @@ namespace SdkWrapper.Tests
             return item;
         }
 
+        /// <summary>
+        /// The items callbacks add, up to and with the first that isLast picks.
+        /// </summary>
+        protected static List<T> TakeUntil<T>(BlockingCollection<T> items, Func<T, bool> isLast)
+        {
+            var taken = new List<T> { Next(items) };
+            while (!isLast(taken[taken.Count - 1]))
+            {
+                taken.Add(Next(items));
+            }
+            return taken;
+        }
+
         protected static List<T> Drain<T>(BlockingCollection<T> items)
         {
             var drained = new List<T>();

@@ -19,7 +19,7 @@ namespace SdkWrapper.Tests
         private static readonly NetTime Day = new NetTime { Year = 2026, Month = 11, Day = 9 };
         private static readonly NetTime NextDay = new NetTime { Year = 2026, Month = 11, Day = 10 };
 
-        private static List<DhNetRecordFileInfo> FindFiles(int loginId, int findFileId)
+        private static List<DhNetRecordFileInfo> FindFiles(int findFileId)
         {
             var found = new List<DhNetRecordFileInfo>();
             DhNetRecordFileInfo dhNetRecordFileInfo;
@@ -63,10 +63,7 @@ namespace SdkWrapper.Tests
             File.Delete(path);
             var (first, last) = (BitConverter.ToInt32(saved, 0), BitConverter.ToInt32(saved, saved.Length - 64));
             delivered.AddRange(Drain(blocks));
-            while (BitConverter.ToInt32(delivered.Last(), 0) < last)
-            {
-                delivered.Add(Next(blocks));
-            }
+            delivered.AddRange(TakeUntil(blocks, block => BitConverter.ToInt32(block, 0) >= last));
             Assert.Equal(saved, delivered.Where(block => BitConverter.ToInt32(block, 0) >= first && BitConverter.ToInt32(block, 0) <= last).SelectMany(block => block));
             Assert.Equal(1, saved[4]);
 
@@ -80,24 +77,18 @@ namespace SdkWrapper.Tests
         {
             var loginId = Login();
             var findFileId = DhClient.FindFile(loginId, 1, RecordFileTypes.All, IntPtr.Zero, Day, NextDay);
-            var found = FindFiles(loginId, findFileId);
+            var found = FindFiles(findFileId);
             Assert.Equal(new uint[] { 8, 9, 13 }, found.Select(file => file.StartTime.Hour));
             Assert.All(found, file => Assert.Equal((1u, 9u, file.StartTime.Hour + 1), (file.Channel, file.StartTime.Day, file.EndTime.Hour)));
-            Assert.Throws<JalteVikSdkWrapperOperationException>(() => FindFiles(loginId, findFileId));
+            Assert.Throws<JalteVikSdkWrapperOperationException>(() => FindFiles(findFileId));
 
             var size = Marshal.SizeOf<DhNetRecordFileInfo>();
             var buffer = Marshal.AllocHGlobal(size * 16);
             var fileCount = 0;
-            try
-            {
-                DhClient.QueryRecordFile(loginId, 1, RecordFileTypes.All, Day, NextDay, IntPtr.Zero, buffer, size * 16, ref fileCount);
-                var queried = Enumerable.Range(0, fileCount).Select(i => Marshal.PtrToStructure<DhNetRecordFileInfo>(buffer + i * size));
-                Assert.Equal(found.Select(file => (file.FileName, file.Size)), queried.Select(file => (file.FileName, file.Size)));
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(buffer);
-            }
+            DhClient.QueryRecordFile(loginId, 1, RecordFileTypes.All, Day, NextDay, IntPtr.Zero, buffer, size * 16, ref fileCount);
+            var queried = Enumerable.Range(0, fileCount).Select(i => Marshal.PtrToStructure<DhNetRecordFileInfo>(buffer + i * size)).ToList();
+            Marshal.FreeHGlobal(buffer);
+            Assert.Equal(found.Select(file => (file.FileName, file.Size)), queried.Select(file => (file.FileName, file.Size)));
 
             NetRecordStatus netRecordStatus;
             DhClient.QueryRecordStatus(loginId, 1, RecordFileTypes.All, new NetTime { Year = 2026, Month = 11, Day = 1 }, out netRecordStatus);
@@ -108,28 +99,20 @@ namespace SdkWrapper.Tests
         public void DownloadsWriteTheRecordingsAndReportTheirProgress()
         {
             var loginId = Login();
-            var files = FindFiles(loginId, DhClient.FindFile(loginId, 1, RecordFileTypes.All, IntPtr.Zero, Day, NextDay));
+            var files = FindFiles(DhClient.FindFile(loginId, 1, RecordFileTypes.All, IntPtr.Zero, Day, NextDay));
             var progress = new BlockingCollection<uint>();
             FDownloadPosCallBack onPosition = (handle, totalSize, downloadSize, userData) => progress.Add(downloadSize);
             var path = Path.GetTempFileName();
             var download = DhClient.DownloadByRecordFile(loginId, files[0], path, onPosition);
-            var reported = new List<uint> { Next(progress) };
-            while (reported.Last() != uint.MaxValue)
-            {
-                reported.Add(Next(progress));
-            }
+            var reported = TakeUntil(progress, downloadSize => downloadSize == uint.MaxValue);
             DhClient.StopDownload(download);
             Assert.Equal(files[0].Size, reported[reported.Count - 2]);
             Assert.Equal(files[0].Size * 1024, new FileInfo(path).Length);
 
-            var indexes = new BlockingCollection<(int Index, uint Done, uint Size)>();
-            FTimeDownloadPosCallBack onTimePosition = (handle, totalSize, downloadSize, index, recordFileInfo, userData) => indexes.Add((index, downloadSize, recordFileInfo.Size));
+            var indexes = new BlockingCollection<(int Index, uint Done)>();
+            FTimeDownloadPosCallBack onTimePosition = (handle, totalSize, downloadSize, index, recordFileInfo, userData) => indexes.Add((index, downloadSize));
             var byTime = DhClient.DownloadByTime(loginId, 1, Day, NextDay, path, onTimePosition);
-            var timeReported = new List<(int Index, uint Done, uint Size)> { Next(indexes) };
-            while (timeReported.Last().Done != uint.MaxValue)
-            {
-                timeReported.Add(Next(indexes));
-            }
+            var timeReported = TakeUntil(indexes, report => report.Done == uint.MaxValue);
             DhClient.StopDownload(byTime);
             Assert.Equal(new[] { 0, 1, 2 }, timeReported.Select(report => report.Index).Distinct());
             Assert.Equal(files.Sum(file => file.Size) * 1024, new FileInfo(path).Length);
@@ -152,7 +135,7 @@ namespace SdkWrapper.Tests
             DhClient.StopPlayBack(byTime);
             Refused(4, () => DhClient.StopPlayBack(byTime));
 
-            var file = FindFiles(loginId, DhClient.FindFile(loginId, 1, RecordFileTypes.All, IntPtr.Zero, Day, NextDay))[0];
+            var file = FindFiles(DhClient.FindFile(loginId, 1, RecordFileTypes.All, IntPtr.Zero, Day, NextDay))[0];
             var play = DhClient.PlayBackByRecordFileEx(loginId, file, IntPtr.Zero, onPosition, onData);
             Next(frames);
             DhClient.PausePlayBack(play, true);
