@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
@@ -36,7 +37,7 @@ try
     }
 
     var findFileId = DhClient.FindFile(loginId, 0, RecordFileTypes.All, IntPtr.Zero, ToNetTime(day), ToNetTime(day.AddDays(1)));
-    var files = new System.Collections.Generic.List<DhNetRecordFileInfo>();
+    var files = new List<DhNetRecordFileInfo>();
     DhNetRecordFileInfo file;
     while (DhClient.FindNextFile(findFileId, out file))
     {
