@@ -666,6 +666,21 @@ static int in_range(const NET_RECORDFILE_INFO *info, int channel, time_t from, t
     return (int)info->ch == channel && seconds(&info->start) < to && seconds(&info->end) > from;
 }
 
+/* Writes the channel's records that overlap start to end, at most max of them; returns how many. */
+static int find_records(int channel, NET_TIME *start, NET_TIME *end, NET_RECORDFILE_INFO *files, int max)
+{
+    int count = 0;
+    for (int r = 0; r < RECORDS && count < max; r++)
+    {
+        NET_RECORDFILE_INFO info = record(r);
+        if (in_range(&info, channel, seconds(start), seconds(end)))
+        {
+            files[count++] = info;
+        }
+    }
+    return count;
+}
+
 int CLIENT_FindFile(int login, int channel, int type, char *cardId, NET_TIME *start, NET_TIME *end, BOOL byTime, int waitTime)
 {
     LOCKED;
@@ -715,15 +730,7 @@ BOOL CLIENT_QueryRecordFile(int login, int channel, int type, NET_TIME *start, N
     {
         return fail(ERR_ILLEGAL_PARAM);
     }
-    *count = 0;
-    for (int r = 0; r < RECORDS && (*count + 1) * (int)sizeof *files <= maxLen; r++)
-    {
-        NET_RECORDFILE_INFO info = record(r);
-        if (in_range(&info, channel, seconds(start), seconds(end)))
-        {
-            files[(*count)++] = info;
-        }
-    }
+    *count = find_records(channel, start, end, files, maxLen / (int)sizeof *files);
     return 1;
 }
 
@@ -835,14 +842,7 @@ int CLIENT_DownloadByTime(int login, int channel, int type, NET_TIME *start, NET
         return 0;
     }
     h->by_time = 1;
-    for (int r = 0; r < RECORDS; r++)
-    {
-        NET_RECORDFILE_INFO info = record(r);
-        if (in_range(&info, channel, seconds(start), seconds(end)))
-        {
-            h->files[h->count++] = info;
-        }
-    }
+    h->count = find_records(channel, start, end, h->files, RECORDS);
     start_thread(h, download);
     return h->id;
 }
