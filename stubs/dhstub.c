@@ -507,8 +507,8 @@ static BOOL parse_title(const char *command, const char *json, char *name, size_
     {
         return fail(ERR_ILLEGAL_PARAM);
     }
+    memset(name, 0, size);
     memcpy(name, start, end - start);
-    name[end - start] = 0;
     return 1;
 }
 
