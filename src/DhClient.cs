@@ -13,11 +13,10 @@ namespace SdkWrapper.Dahua
     public sealed class DhClient
     {
         /// <summary>
-        /// The path starts with a backslash, so it is resolved against the current drive's root,
-        /// not the application folder.
+        /// The path is relative, so it is resolved against the application folder.
         /// </summary>
-        private const string DhNetSdkDll = @"\Dll\dhnetsdk.dll";
-        private const string DhConfigSdkDll = @"\Dll\dhconfigsdk.dll";
+        private const string DhNetSdkDll = @"Dll\dhnetsdk.dll";
+        private const string DhConfigSdkDll = @"Dll\dhconfigsdk.dll";
 
         /// <summary>
         /// Shared by every DhClient caller in the process, so one slow GetDevConfig wait (up to
@@ -188,9 +187,9 @@ namespace SdkWrapper.Dahua
 
             switch (code)
             {
-                // 0 means the library recorded no error, so no exception object is produced.
+                // 0 means the library recorded no error; it gets the general wrapper exception.
                 case 0:
-                    return null;
+                    return new JalteVikSdkWrapperException($"Данный код исключения ({code}) еще не был документирован", Vendors.Dahua, code);
 
                 case 1: //ошибка SDK
                     return new JalteVikSdkWrapperSystemException(Vendors.Dahua, code);
