@@ -179,11 +179,11 @@ namespace SdkWrapper.Dahua
         /// </summary>
         private static JalteVikSdkWrapperException GetLastException()
         {
-            var lastException = CLIENT_GetLastError();
+            var lastError = CLIENT_GetLastError();
             // Only the low 31 bits are kept, so a value with the top bit set still converts to a
             // non-negative int. For example, 0x80000004 becomes 4 and maps to "Handle is invalid",
             // and Convert.ToInt32 never overflows here.
-            var code = Convert.ToInt32(lastException & 0x7fffffff);
+            var code = Convert.ToInt32(lastError & 0x7fffffff);
 
             switch (code)
             {
@@ -580,15 +580,15 @@ namespace SdkWrapper.Dahua
         /// </summary>
         public static bool FindNextFile(int findFileId, out DhNetRecordFileInfo dhNetRecordFileInfo)
         {
-            var error = CLIENT_FindNextFile(findFileId, out dhNetRecordFileInfo);
+            var result = CLIENT_FindNextFile(findFileId, out dhNetRecordFileInfo);
             // -1 is reported as a bad parameter. A return of 1 means a record was written to
             // dhNetRecordFileInfo. Any other value ends the search and returns false.
-            if (error == -1)
+            if (result == -1)
             {
                 throw new JalteVikSdkWrapperOperationException("Неправильный параметр в функции CLIENT_FindNextFile()", Vendors.Dahua);
             }
 
-            return error == 1;
+            return result == 1;
         }
 
         public static void FindClose(int findFileId)
