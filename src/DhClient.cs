@@ -703,8 +703,7 @@ namespace SdkWrapper.Dahua
         public static void PlayBackControlDirection(int playbackId, bool backwardPlayDirection)
         {
             // The native side takes an int flag: 1 plays backward and 0 plays forward.
-            var result = backwardPlayDirection ? 1 : 0;
-            if (!CLIENT_PlayBackControlDirection(playbackId, result))
+            if (!CLIENT_PlayBackControlDirection(playbackId, backwardPlayDirection ? 1 : 0))
             {
                 throw GetLastException();
             }
@@ -713,8 +712,7 @@ namespace SdkWrapper.Dahua
         public static void PausePlayBack(int playbackId, bool pausePlayback)
         {
             // 1 pauses and 0 resumes.
-            var result = pausePlayback ? 1 : 0;
-            if (!CLIENT_PausePlayBack(playbackId, result))
+            if (!CLIENT_PausePlayBack(playbackId, pausePlayback ? 1 : 0))
             {
                 throw GetLastException();
             }
@@ -763,8 +761,7 @@ namespace SdkWrapper.Dahua
         public static void StepPlayBack(int playbackId, bool stop)
         {
             // The native side takes an int flag: 1 for true, 0 for false.
-            var result = stop ? 1 : 0;
-            if (!CLIENT_StepPlayBack(playbackId, result))
+            if (!CLIENT_StepPlayBack(playbackId, stop ? 1 : 0))
             {
                 throw GetLastException();
             }
