@@ -120,7 +120,7 @@ namespace SdkWrapper.Dahua
         private static extern int CLIENT_DownloadByRecordFile(int loginId, ref DhNetRecordFileInfo dhNetRecordFileInfo, string fileNameToSave, FDownloadPosCallBack cbDownloadPosCallBack, IntPtr userData);
 
         [DllImport(DhNetSdkDll, EntryPoint = "CLIENT_DownloadByTime")]
-        private static extern int CLIENT_DownloadByTime(int loginId, int channelId, int recordFileType, ref NetTime timeStart, ref NetTime timeEnd, string fileNameToSave, FTimeDownloadPosCallBack cbDownloadPosCallBack, IntPtr userData);
+        private static extern int CLIENT_DownloadByTime(int loginId, int channelId, RecordFileTypes recordFileType, ref NetTime timeStart, ref NetTime timeEnd, string fileNameToSave, FTimeDownloadPosCallBack cbDownloadPosCallBack, IntPtr userData);
 
         [DllImport(DhNetSdkDll, EntryPoint = "CLIENT_StopDownload")]
         private static extern bool CLIENT_StopDownload(int fileHandle);
@@ -636,9 +636,9 @@ namespace SdkWrapper.Dahua
 
         public static int DownloadByTime(int loginId, int channelId, NetTime timeStart, NetTime timeEnd, string fileNameToSave, FTimeDownloadPosCallBack cbDownloadPosCallBack)
         {
-            // The record-file type is always sent as 0 from this wrapper; the caller cannot choose
-            // it.
-            var fileHandle = CLIENT_DownloadByTime(loginId, channelId, 0, ref timeStart, ref timeEnd, fileNameToSave, cbDownloadPosCallBack, IntPtr.Zero);
+            // The record-file type is always sent as RecordFileTypes.All from this wrapper; the
+            // caller cannot choose it.
+            var fileHandle = CLIENT_DownloadByTime(loginId, channelId, RecordFileTypes.All, ref timeStart, ref timeEnd, fileNameToSave, cbDownloadPosCallBack, IntPtr.Zero);
             if (fileHandle == 0)
             {
                 throw GetLastException();
