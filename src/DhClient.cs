@@ -210,22 +210,22 @@ namespace SdkWrapper.Dahua
                 case 7:  //неправильный параметр функции SDK, введённый пользователем
                     return new JalteVikSdkWrapperOperationException("неправильный параметр функции SDK, введённый пользователем", Vendors.Dahua, code);
 
-                case 10: //ошибка заявки ресурс рендер
+                case 10: //ошибка при запросе ресурсов рендера
                     return new JalteVikSdkWrapperOperationException("Error occurs when apply for render resources", Vendors.Dahua, code);
 
                 case 15:
                     return new JalteVikSdkWrapperOperationException("The record library has not been initialized", Vendors.Dahua, code);
 
-                case 21: //данные проверки ошибка
+                case 21: //ошибка проверки полученных данных
                     return new JalteVikSdkWrapperOperationException("Ошибка возникла при верификации полученных данных", Vendors.Dahua, code);
 
-                case 32: //параметры получения системы задают окружение неправильно GETCFG_SYSATTR
+                case 32: //не удалось получить системные параметры GETCFG_SYSATTR
                     return new JalteVikSdkWrapperOperationException("Failed to get system property setup GETCFG_SYSATTR", Vendors.Dahua, code);
 
-                case 34: //общие параметры GETCFG_SYSCFG получения
+                case 34: //не удалось получить общие параметры GETCFG_SYSCFG
                     return new JalteVikSdkWrapperOperationException("Failed to get general property", Vendors.Dahua, code);
 
-                case 37: //получения SDK_CONFIG_GETCFG имя канал для не удалось
+                case 37: //не удалось получить имя канала SDK_CONFIG_GETCFG
                     return new JalteVikSdkWrapperOperationException("Не удалось получить имя канала", Vendors.Dahua, code);
 
                 case 126: //ошибка рендера при пошаговом воспроизведении
