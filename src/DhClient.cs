@@ -187,10 +187,6 @@ namespace SdkWrapper.Dahua
 
             switch (code)
             {
-                // 0 means the library recorded no error; it gets the general wrapper exception.
-                case 0:
-                    return new JalteVikSdkWrapperException($"Данный код исключения ({code}) еще не был документирован", Vendors.Dahua, code);
-
                 case 1: //ошибка SDK
                     return new JalteVikSdkWrapperSystemException(Vendors.Dahua, code);
 
